@@ -46,7 +46,7 @@ try {
         Copy-Item (Join-Path $root 'JARVIS.exe') $jarvis
     }
 
-    New-Item -ItemType Directory -Force (Join-Path $root 'Wissen') | Out-Null
+    [IO.Directory]::CreateDirectory((Join-Path $root 'Wissen')) | Out-Null
     Write-Output 'Wissensordner bereit. Einrichtung abgeschlossen.'
 }
 catch {

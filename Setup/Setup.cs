@@ -91,7 +91,6 @@ internal sealed class Setup : Form
         header.Controls.Add(At(TextLabel("Dein Assistent für Windows  •  Geführte Einrichtung", 10, dim, false), 1, 43));
         page.Controls.Add(header, 0, 0);
 
-        {
         var profile = Card(page, 1, "01   Dein Profil");
         profile.Controls.Add(At(TextLabel("Dein Vorname", 9, dim, false), 14, 40));
         profile.Controls.Add(At(TextLabel("Zweites Profil (optional)", 9, dim, false), 255, 40));
@@ -140,7 +139,6 @@ internal sealed class Setup : Form
         // its buttons already unlocked.
         RefreshControls();
         if (Installed) status.Text = "Installation vorhanden. Du kannst JARVIS öffnen oder einen Verlauf importieren.";
-        }
     }
 
     private string ProgramFile { get { return Path.Combine(root, "laufzeit", "programme.json"); } }

@@ -231,12 +231,12 @@ internal sealed class Setup : Form
         }
         // Valid's character set has no quote characters, so each quoted name or city stays one
         // argument.
-        var mode = "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Einrichten.ps1")) + " -Grafisch";
+        var args = "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Einrichten.ps1")) + " -Grafisch";
         // Example: Anna, Berlin and no second name give "... -Grafisch -Name1 "Anna" -Ort
         // "Berlin"".
-        if (!ProfileExists) { mode += " -Name1 " + Quote(name) + " -Ort " + Quote(cityName); if (secondName.Length > 0) mode += " -Name2 " + Quote(secondName); }
-        if (reminders.Checked) mode += " -Hintergrund";
-        await Run("Installiert die benötigten Programme. Windows kann eine Bestätigung anzeigen.", "powershell.exe", mode, "Programme bereit. Melde dich bei ChatGPT an und öffne JARVIS.");
+        if (!ProfileExists) { args += " -Name1 " + Quote(name) + " -Ort " + Quote(cityName); if (secondName.Length > 0) args += " -Name2 " + Quote(secondName); }
+        if (reminders.Checked) args += " -Hintergrund";
+        await Run("Installiert die benötigten Programme. Windows kann eine Bestätigung anzeigen.", "powershell.exe", args, "Programme bereit. Melde dich bei ChatGPT an und öffne JARVIS.");
     }
 
     private async Task Login()
@@ -259,9 +259,9 @@ internal sealed class Setup : Form
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             // "-X utf8" turns on Python's UTF-8 mode. Each selected ZIP is added as a quoted
             // argument, so several exports are imported in one run.
-            var mode = "-X utf8 " + Quote(Path.Combine(root, "import-chatgpt.py"));
-            foreach (var file in dialog.FileNames) mode += " " + Quote(file);
-            await Run("Import läuft. Große Exporte können mehrere Minuten dauern.", Python, mode, "Import abgeschlossen. Lade JARVIS neu und öffne Verlauf.");
+            var args = "-X utf8 " + Quote(Path.Combine(root, "import-chatgpt.py"));
+            foreach (var file in dialog.FileNames) args += " " + Quote(file);
+            await Run("Import läuft. Große Exporte können mehrere Minuten dauern.", Python, args, "Import abgeschlossen. Lade JARVIS neu und öffne Verlauf.");
         }
     }
 
